@@ -89,7 +89,7 @@ namespace CheckReportClient.Crypto
 
                 len = (dataToSign.Length + 30000) * System.Runtime.InteropServices.Marshal.SizeOf(dataToSign[0]);
 
-                if (CryptoApi.CryptSignMessage(ref signPara, (sType == SignType.Attached) ? true : false, 1, pbToBeSignedStructProp, cbToBeSignedStructProp, pbSignedBlob, ref len))
+                if (CryptoApi.CryptSignMessage(ref signPara, (sType == SignType.Detached) ? true : false, 1, pbToBeSignedStructProp, cbToBeSignedStructProp, pbSignedBlob, ref len))
                 {
                     // len now holds the real signed size, so only that prefix of the buffer is
                     // returned.

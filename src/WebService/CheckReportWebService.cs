@@ -21,9 +21,19 @@ namespace CheckReportClient.WebService
         
         private System.Threading.SendOrPostCallback ReadResultOperationCompleted;
         
+        private static readonly string configuredUrl;
+        
+        /// <remarks>
+        /// Адрес из App.config читается один раз, до первого конструктора SoapHttpClientProtocol:
+        /// под Mono во вторичном домене приложения после него настройки приложения не читаются.
+        /// </remarks>
+        static CheckReportWebService() {
+            configuredUrl = System.Configuration.ConfigurationManager.AppSettings["CheckReportWebServiceUrl"];
+        }
+        
         /// <remarks/>
         public CheckReportWebService() {
-            this.Url = "http://203.0.113.8:1001/CheckReportWebService.asmx";
+            this.Url = configuredUrl ?? "http://203.0.113.8:1001/CheckReportWebService.asmx";
         }
         
         /// <remarks/>

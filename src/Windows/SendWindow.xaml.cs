@@ -258,7 +258,7 @@ namespace CheckReportClient.Windows
         {
             try
             {
-                Uri address = new Uri("http://certs.example/download/report/TestService.cer");
+                Uri address = new Uri(System.Configuration.ConfigurationManager.AppSettings["CertificateUrl"] ?? "http://certs.example/download/report/TestService.cer");
                 X509Certificate cert;
                 using (WebClient client = new WebClient())
                 {

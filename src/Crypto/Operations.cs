@@ -67,7 +67,6 @@ namespace CheckReportClient.Crypto
 
                 System.Runtime.InteropServices.GCHandle pinnedArray = System.Runtime.InteropServices.GCHandle.Alloc(pSigningCert, System.Runtime.InteropServices.GCHandleType.Pinned);
                 signPara.rgpMsgCert = pinnedArray.AddrOfPinnedObject();
-                pinnedArray.Free();
 
                 signPara.cMsgCrl = 0;
                 signPara.cAuthAttr = 0;
@@ -109,6 +108,7 @@ namespace CheckReportClient.Crypto
                     error = CryptoError.CantSign;
                 }
 
+                pinnedArray.Free();
                 CryptoApi.CryptReleaseContext(hCryptProv, 0);
             }
             else
@@ -117,6 +117,7 @@ namespace CheckReportClient.Crypto
             // Runs on every path after the allocation, including when the provider could not be
             // acquired.
             CryptoApi.LocalFree(pbToBeSigned);
+            Cert.Dispose();
             
             return result;
         }
@@ -168,7 +169,7 @@ namespace CheckReportClient.Crypto
                 else
                 {
                     error = CryptoError.CantEcrypt;
-                    System.Windows.MessageBox.Show(new System.ComponentModel.Win32Exception().ErrorCode.ToString());
+                    System.Windows.MessageBox.Show(new System.ComponentModel.Win32Exception().NativeErrorCode.ToString());
                 }
 
                 CryptoApi.CryptReleaseContext(hProv, 0);
@@ -221,27 +222,34 @@ namespace CheckReportClient.Crypto
             // cCertStore = 1.
             Marshal.WriteIntPtr(decryptPara.rghCertStore, store.StoreHandle);
 
-            pinnedArray.Free();
-
             encryptedBuf = null;
 
             // A null output buffer makes this call return only the decoded size in cbDecoded.
             if (!CryptoApi.CryptDecryptMessage(ref decryptPara, buf, count, encryptedBuf, ref cbDecoded, hProv))
             {
                 error = CryptoError.CantUncrypt;
+                pinnedArray.Free();
+                store.Close();
                 CryptoApi.CryptReleaseContext(hCryptProv, 0);
                 return false;
             }
 
-            encryptedBuf = new byte[cbDecoded - 6];//почему-то количество байт всегда отличается на 6
+            // The size from the first call is an upper bound; the second call writes the real
+            // decoded length into cbDecoded, and the result is cut to it.
+            encryptedBuf = new byte[cbDecoded];
 
             // The same decryptPara and input are used again, so the store must still be open here.
             if (!CryptoApi.CryptDecryptMessage(ref decryptPara, buf, count, encryptedBuf, ref cbDecoded, hProv))
             {
+                pinnedArray.Free();
+                store.Close();
                 CryptoApi.CryptReleaseContext(hCryptProv, 0);
                 return false;
             }
 
+            Array.Resize(ref encryptedBuf, cbDecoded);
+            pinnedArray.Free();
+            store.Close();
             error = CryptoError.None;
 
             CryptoApi.CryptReleaseContext(hCryptProv, 0);

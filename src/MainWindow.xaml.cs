@@ -318,16 +318,19 @@ namespace CheckReportClient
             #region Если есть докумaенты на отправку, то отправляем
             using (Database.ReportContext db = new Database.ReportContext())
             {
-                // Sending runs whenever any package of any organization is still "Не отправлено",
-                // even if nothing new was added just now or adding failed.
-                if (db.Packages.Where(x => x.STATUS == "Не отправлено").Count() > 0)
+                // Sending runs whenever a package of the current organization is still
+                // "Не отправлено", even if nothing new was added just now or adding failed.
+                if (db.Packages.Where(x => x.STATUS == "Не отправлено" && x.ID_SENDER == Classes.Settings.CurrentOrganization.INS).Count() > 0)
                 {
                     try
                     {
                         Windows.SendWindow send = new Windows.SendWindow();
                         send.ShowDialog();
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        MessageBox.Show("Не удалось отправить документы.\nПричина: " + ex.Message, "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
+                    }
                     UpdatePackages();
                 }
             }           

@@ -21,11 +21,13 @@ namespace CheckReportClient.Windows
         private void tblockNorrotor_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             var proc = Process.Start(new ProcessStartInfo("iexplore.exe", "www.operator-site.example"));
+            if (proc != null) proc.Dispose();
         }
 
         private void tblockTelvidor_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             var proc = Process.Start(new ProcessStartInfo("iexplore.exe", "www.developer-site.example"));
+            if (proc != null) proc.Dispose();
         }
     }
 }

@@ -49,7 +49,7 @@ namespace CheckReportClient.Windows
         {
             using (ReportContext context = new ReportContext())
             {
-                pbSend.Maximum = context.Packages.Where(x => x.STATUS == "Не отправлено").Count();
+                pbSend.Maximum = context.Packages.Where(x => x.STATUS == "Не отправлено" && x.ID_SENDER == Settings.CurrentOrganization.INS).Count();
             }
             worker = new BackgroundWorker();
             worker.WorkerReportsProgress = true;
@@ -74,7 +74,7 @@ namespace CheckReportClient.Windows
                     if (!context.Packages.Any())
                         return;
                     int i = 0;
-                    foreach (Package p in context.Packages.Where(x => x.STATUS == "Не отправлено").ToList())
+                    foreach (Package p in context.Packages.Where(x => x.STATUS == "Не отправлено" && x.ID_SENDER == Settings.CurrentOrganization.INS).ToList())
                     {
                         if (worker.CancellationPending)
                             return;
@@ -96,6 +96,7 @@ namespace CheckReportClient.Windows
                             doczip.AddEntry(docs[j].DocName, docs[j].Filebin);
                             MemoryStream zipStream = new MemoryStream();
                             doczip.Save(zipStream);
+                            doczip.Dispose();
                             zipStream.Seek(0, SeekOrigin.Begin);
                             byte[] message;
                             CryptoError err;
@@ -130,10 +131,17 @@ namespace CheckReportClient.Windows
                         datazip.AddEntry(datafilename, stream.ToArray());
                         MemoryStream data_zipStream = new MemoryStream();
                         datazip.Save(data_zipStream);
+                        datazip.Dispose();
                         data_zipStream.Seek(0, SeekOrigin.Begin);
                         byte[] dataMessage;
                         CryptoError dataerr;
                         Operations.EncryptBytes(data_zipStream.ToArray(), cert, out dataMessage, out dataerr);
+                        if (dataerr != CryptoError.None)
+                        {
+                            MessageBox.Show("Ошибка шифрования данных.\nПроверьте, корректно ли установлен Крипто Про, или переустановите его", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Hand);
+                            worker.CancelAsync();
+                            return;
+                        }
                         string dataFilename = NewGuid() + ".bin";
                         zip.AddEntry(dataFilename, dataMessage);
                         string dataId = NewGuid();
@@ -154,6 +162,7 @@ namespace CheckReportClient.Windows
                         CheckReportWebService cr = new CheckReportWebService();
                         MemoryStream toSend = new MemoryStream();
                         zip.Save(toSend);
+                        zip.Dispose();
                         toSend.Seek(0, SeekOrigin.Begin);
                         if (cr.AddToOperator(toSend.ToArray()))
                         {
@@ -171,8 +180,9 @@ namespace CheckReportClient.Windows
                 if (worker.CancellationPending)
                     return;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show("Не удалось отправить документы.\nПричина: " + ex.Message, "Ошибка", MessageBoxButton.OK, MessageBoxImage.Hand);
                 worker.CancelAsync();
                 if (worker.CancellationPending)
                     return;
@@ -258,7 +268,7 @@ namespace CheckReportClient.Windows
         {
             try
             {
-                Uri address = new Uri(System.Configuration.ConfigurationManager.AppSettings["CertificateUrl"] ?? "http://certs.example/download/report/TestService.cer");
+                Uri address = new Uri(System.Configuration.ConfigurationManager.AppSettings["CertificateUrl"] ?? "https://certs.example/download/report/TestService.cer");
                 X509Certificate cert;
                 using (WebClient client = new WebClient())
                 {

@@ -39,7 +39,7 @@ namespace CheckReportClient.XML
     public class пакетСКЗИ
     {
         [XmlAttribute]
-        public TипСКЗИ типСКЗИ { get; set; }
+        public ТипСКЗИ типСКЗИ { get; set; }
     }
 
     /// <summary>
@@ -88,7 +88,7 @@ namespace CheckReportClient.XML
         public string имяФайла { get; set; }
     }
 
-    public enum TипСКЗИ
+    public enum ТипСКЗИ
     {
         КриптоПро
     }

@@ -271,11 +271,9 @@ namespace CheckReportClient
                             string filePath = (System.Windows.Media.VisualTreeHelper.GetChild(cc[i], 0) as Grid).Children.OfType<TextBox>().First().Text;
 
                             //Открыли файл, смотрим, что записать в бинарные данные
-                            byte[] file = new byte[]{};
-
                             // If the file vanished after Check, this throws and the outer catch
                             // reports it.
-                            file = File.ReadAllBytes(filePath);
+                            byte[] file = File.ReadAllBytes(filePath);
 
                             //Создали документ
                             var doc = new Database.Document();
@@ -414,15 +412,15 @@ namespace CheckReportClient
             string text = (sender as MenuItem).Header.ToString();
             string tag = (sender as MenuItem).Tag.ToString();
 
-            if (CheckTypeWorklow(tag) == false)
+            if (CheckTypeWorkflow(tag) == false)
                 return;
-            ContentControl ss = new ContentControl();
-            ss.Style = this.FindResource("contentControlStyle") as Style;
-            ss.Tag = tag;
-            stackPanelDocument.Children.Add(ss);
+            ContentControl contentControl = new ContentControl();
+            contentControl.Style = this.FindResource("contentControlStyle") as Style;
+            contentControl.Tag = tag;
+            stackPanelDocument.Children.Add(contentControl);
         }
 
-        private bool CheckTypeWorklow(string tag)
+        private bool CheckTypeWorkflow(string tag)
         {
             bool res = true;
 
@@ -454,7 +452,7 @@ namespace CheckReportClient
                 // Читаем то что уже пришло
                 List<string> errorList = new List<string>();
                 //Хранилище данных на сервере
-                WebService.CheckReportWebService websService = new WebService.CheckReportWebService();
+                WebService.CheckReportWebService webService = new WebService.CheckReportWebService();
 
                 //Чтение ответных сообщений в базу данных
                 using (Database.ReportContext db = new Database.ReportContext())
@@ -463,10 +461,8 @@ namespace CheckReportClient
                     foreach (var package in db.Packages.Where(x => x.STATUS != "Есть протокол" && x.NAME_SENDER == Classes.Settings.CurrentOrganization.FULLNAME).ToList())
                     {
                         // Смотрим, что пришло (.zip)
-                        List<byte[]> zipStreams = new List<byte[]>();
-
                         // One package may return several reply archives.
-                        zipStreams = websService.ReadResult(package.GUID).ToList();
+                        List<byte[]> zipStreams = webService.ReadResult(package.GUID).ToList();
 
                         foreach(var zipM in zipStreams)
                         {

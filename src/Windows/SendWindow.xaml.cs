@@ -105,8 +105,6 @@ namespace CheckReportClient.Windows
                             {
                                 MessageBox.Show("Ошибка шифрования данных.\nПроверьте, корректно ли установлен Крипто Про, или переустановите его", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Hand);
                                 worker.CancelAsync();
-                                if (worker.CancellationPending)
-                                    return;
                                 return;
                             }
                             string filename = NewGuid() + ".bin";
@@ -119,7 +117,7 @@ namespace CheckReportClient.Windows
                             pk.документ[j].зашифрован = true;
                             pk.документ[j].сжат = true;
                             pk.документ[j].идентификаторДокумента = id;
-                            pk.документ[j].типДокумента = docs[j].DocType.ToString();
+                            pk.документ[j].типДокумента = docs[j].DocType;
                             pk.документ[j].содержимое = new пакетДокументСодержимое();
                             pk.документ[j].содержимое.имяФайла = filename;
                             pk.документ[j].зашифрованSpecified = true;
@@ -177,15 +175,11 @@ namespace CheckReportClient.Windows
             {
                 MessageBox.Show("Не удалось соединиться с сервером. Пожалуйста, попробуйте позже", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Hand);
                 worker.CancelAsync();
-                if (worker.CancellationPending)
-                    return;
             }
             catch (Exception ex)
             {
                 MessageBox.Show("Не удалось отправить документы.\nПричина: " + ex.Message, "Ошибка", MessageBoxButton.OK, MessageBoxImage.Hand);
                 worker.CancelAsync();
-                if (worker.CancellationPending)
-                    return;
             }
         }
 
@@ -274,8 +268,7 @@ namespace CheckReportClient.Windows
                 {
                     cert = new X509Certificate(client.DownloadData(address));
                 }
-                X509Certificate2 cert2 = new X509Certificate2(cert);
-                return cert2;
+                return new X509Certificate2(cert);
             }
             catch (WebException)
             {

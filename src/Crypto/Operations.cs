@@ -25,8 +25,8 @@ namespace CheckReportClient.Crypto
             //Кодируем сообщение
             UInt32 MsgEncodingType = PkcsUtils.X509_ASN_ENCODING | PkcsUtils.PKCS_7_ASN_ENCODING;
 
-            IntPtr hCryptProv = new IntPtr(0);//CSPHandle
-            IntPtr pSigningCert = new IntPtr(0);// CertificateParam            
+            IntPtr hCryptProv = IntPtr.Zero;//CSPHandle
+            IntPtr pSigningCert = IntPtr.Zero;// CertificateParam            
 
             //Формируем структуру для подписи сообщения
             IntPtr[] pbToBeSignedStructProp = new IntPtr[1];
@@ -39,7 +39,7 @@ namespace CheckReportClient.Crypto
             // One extra byte per element is allocated and zero-filled by LMEM_ZEROINIT. For 100
             // input bytes this is 101 bytes. An empty input throws here, because dataToSign[0] is
             // read.
-            int pcbToBeSigned = (Convert.ToInt32((dataToSign.Length + 1) * System.Runtime.InteropServices.Marshal.SizeOf(dataToSign[0])));
+            int pcbToBeSigned = (dataToSign.Length + 1) * System.Runtime.InteropServices.Marshal.SizeOf(dataToSign[0]);
             pbToBeSigned = CryptoApi.LocalAlloc_NoSafeHandle(0x0040, pcbToBeSigned);    // 0x0040 - LMEM_ZEROINIT            
             System.Runtime.InteropServices.Marshal.Copy(dataToSign, 0, pbToBeSigned, dataToSign.Length);
             
@@ -79,16 +79,14 @@ namespace CheckReportClient.Crypto
 
                 int len;
 
-                byte[] pbSignedBlob = new byte[0];
-
                 // The output buffer is the input size plus 30000, so 1000 bytes of data get 31000
                 // bytes of room. A larger signed message makes the call fail, and the method
                 // reports CantSign.
-                pbSignedBlob = new byte[(dataToSign.Length + 30000) * System.Runtime.InteropServices.Marshal.SizeOf(dataToSign[0])];
+                byte[] pbSignedBlob = new byte[(dataToSign.Length + 30000) * System.Runtime.InteropServices.Marshal.SizeOf(dataToSign[0])];
 
                 len = (dataToSign.Length + 30000) * System.Runtime.InteropServices.Marshal.SizeOf(dataToSign[0]);
 
-                if (CryptoApi.CryptSignMessage(ref signPara, (sType == SignType.Detached) ? true : false, 1, pbToBeSignedStructProp, cbToBeSignedStructProp, pbSignedBlob, ref len))
+                if (CryptoApi.CryptSignMessage(ref signPara, sType == SignType.Detached, 1, pbToBeSignedStructProp, cbToBeSignedStructProp, pbSignedBlob, ref len))
                 {
                     // len now holds the real signed size, so only that prefix of the buffer is
                     // returned.
@@ -156,8 +154,7 @@ namespace CheckReportClient.Crypto
                 // fails, error stays Unknown.
                 if (CryptoApi.CryptEncryptMessage(ref encryptPara, 1, rgpRecipientCerts, dataToCrypt, dataToCrypt.Length, null, ref cbEncoded) == true)
                 {
-                    byte[] encryptedBuf = new byte[0];
-                    encryptedBuf = new byte[cbEncoded];
+                    byte[] encryptedBuf = new byte[cbEncoded];
 
                     if (CryptoApi.CryptEncryptMessage(ref encryptPara, 1, rgpRecipientCerts, dataToCrypt, dataToCrypt.Length, encryptedBuf, ref cbEncoded) == true)
                     {

@@ -151,7 +151,7 @@ namespace CheckReportClient.Windows
                 {
                     // Notepad's text area is its first child window of class "Edit". 0xC is
                     // WM_SETTEXT, which replaces that control's whole text with the string.
-                    IntPtr editHandle = FindWindowEx(process.MainWindowHandle, new IntPtr(0), "Edit", null);
+                    IntPtr editHandle = FindWindowEx(process.MainWindowHandle, IntPtr.Zero, "Edit", null);
                     SendMessage(editHandle, 0xC, 0, StringResult);
                 }
             }
@@ -186,16 +186,16 @@ namespace CheckReportClient.Windows
             // Each copied stream is rewound because the next reader starts at the current
             // position.
             открытыйФайл.Seek(0, SeekOrigin.Begin);
-            var десериализованныйОбласть =
+            var описаниеПакета =
                     DeserializeObject(открытыйФайл, typeof(XML.пакет)) as XML.пакет;
-            if (десериализованныйОбласть.типТранзакции == "протокол")
+            if (описаниеПакета.типТранзакции == "протокол")
             {
                
                 // The Count check guards the First call below, so a reply without this document
                 // opens nothing.
-                if (десериализованныйОбласть.документ.Count(x => x.типДокумента == "протоколПриложение") > 0)
+                if (описаниеПакета.документ.Count(x => x.типДокумента == "протоколПриложение") > 0)
                 {
-                    string protPril = десериализованныйОбласть.документ.First(x => x.типДокумента == "протоколПриложение").содержимое.имяФайла;
+                    string protPril = описаниеПакета.документ.First(x => x.типДокумента == "протоколПриложение").содержимое.имяФайла;
                     MemoryStream открытыйФайл1 = new MemoryStream();
                     сжатыйФайл.Entries.First(x => x.FileName == protPril).OpenReader().CopyTo(открытыйФайл1);
                     открытыйФайл1.Seek(0, SeekOrigin.Begin);
@@ -211,7 +211,7 @@ namespace CheckReportClient.Windows
                     DirectoryInfo optimDirInfo = fileInfo.Directory;
                     string protocolDir = Path.GetFullPath(optimDirInfo.FullName + @"\Протоколы");
                     string protocolFile = Path.GetFullPath(Path.Combine(protocolDir,
-                            десериализованныйОбласть.идентификаторДокументооборота + ".htm"));
+                            описаниеПакета.идентификаторДокументооборота + ".htm"));
                     // The file name comes from the workflow identifier inside the reply. A name
                     // that resolves outside the folder ends the handler without writing.
                     if (!IsInsideDirectory(protocolDir, protocolFile))
@@ -225,17 +225,17 @@ namespace CheckReportClient.Windows
                             открытыйФайл2.ToArray());
                     // The path is quoted so a folder name with spaces reaches the browser as one
                     // argument.
-                    Process process = Process.Start(new ProcessStartInfo("iexplore.exe",
+                    Process.Start(new ProcessStartInfo("iexplore.exe",
                             "\"" + protocolFile + "\""));
 
                 }
 
             }
-            else if (десериализованныйОбласть.типДокументооборота == ТипДокументооборота.ОшибкаОбработкиПакета)
+            else if (описаниеПакета.типДокументооборота == ТипДокументооборота.ОшибкаОбработкиПакета)
             {
-                if (десериализованныйОбласть.документ.Count(x => x.типДокумента == "описаниеОшибки") > 0)
+                if (описаниеПакета.документ.Count(x => x.типДокумента == "описаниеОшибки") > 0)
                 {
-                    string errorName = десериализованныйОбласть.документ.First(x => x.типДокумента == "описаниеОшибки").содержимое.имяФайла;
+                    string errorName = описаниеПакета.документ.First(x => x.типДокумента == "описаниеОшибки").содержимое.имяФайла;
                     MemoryStream ошибка = new MemoryStream();
                     сжатыйФайл.Entries.First(x => x.FileName == errorName).OpenReader().CopyTo(ошибка);
                     ошибка.Seek(0, SeekOrigin.Begin);
@@ -244,10 +244,10 @@ namespace CheckReportClient.Windows
                     if (process != null)
                     {
                         process.WaitForInputIdle();
-                        if (!string.IsNullOrEmpty(десериализованныйОбласть.типТранзакции)) SetWindowText(process.MainWindowHandle, десериализованныйОбласть.типТранзакции);
+                        if (!string.IsNullOrEmpty(описаниеПакета.типТранзакции)) SetWindowText(process.MainWindowHandle, описаниеПакета.типТранзакции);
                         if (!string.IsNullOrEmpty(err.описание))
                         {
-                            IntPtr editHandle = FindWindowEx(process.MainWindowHandle, new IntPtr(0), "Edit", null);
+                            IntPtr editHandle = FindWindowEx(process.MainWindowHandle, IntPtr.Zero, "Edit", null);
                             SendMessage(editHandle, 0xC, 0, err.описание);
                         }
                     }

@@ -409,7 +409,6 @@ namespace CheckReportClient
         private void buttonDocumentAdd(object sender, RoutedEventArgs e)
         {
             //Нажали на кнопку добавления документа
-            string text = (sender as MenuItem).Header.ToString();
             string tag = (sender as MenuItem).Tag.ToString();
 
             if (CheckTypeWorkflow(tag) == false)
@@ -450,7 +449,6 @@ namespace CheckReportClient
             try
             {
                 // Читаем то что уже пришло
-                List<string> errorList = new List<string>();
                 //Хранилище данных на сервере
                 WebService.CheckReportWebService webService = new WebService.CheckReportWebService();
 
